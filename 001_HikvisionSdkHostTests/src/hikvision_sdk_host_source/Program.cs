@@ -11,9 +11,9 @@ internal class Program
         Console.InputEncoding = new UTF8Encoding(false);
         Console.OutputEncoding = new UTF8Encoding(false);
 
-        var request = ReadRequest(args);
         try
         {
+            var request = ReadRequest(args);
             var json = Session.Run(request);
             Console.Out.WriteLine(json.ToJsonString());
         }
