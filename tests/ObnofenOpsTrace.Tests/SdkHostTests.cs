@@ -75,16 +75,16 @@ public class SdkHostTests
     [Fact]
     public void RefusalsBeforeTheSdkLoads()
     {
-        (string Request, string Code, (string, string) Setting)[] cases =
+        (string Request, string Code, (string, string)[] Settings)[] cases =
         [
-            ("[1]", "JSON_INVALID", ("HIKVISION_NVR_CHANNEL", "D9")),
-            ("{\"cmd\":\"device-info\"}", "ADMIN_FORBIDDEN", ("HIKVISION_NVR_USERNAME", "Admin")),
-            ("{\"cmd\":\"device-info\"}", "CREDENTIALS_MISSING", ("HIKVISION_NVR_PASSWORD", "")),
-            ("{\"cmd\":\"device-info\"}", "CAMERA_DIRECT_FORBIDDEN", ("HIKVISION_NVR_HOST", "192.168.2.6")),
+            ("[1]", "JSON_INVALID", []),
+            ("{\"cmd\":\"device-info\"}", "ADMIN_FORBIDDEN", [("HIKVISION_NVR_USERNAME", "Admin")]),
+            ("{\"cmd\":\"device-info\"}", "CREDENTIALS_MISSING", [("HIKVISION_NVR_PASSWORD", "")]),
+            ("{\"cmd\":\"device-info\"}", "CAMERA_DIRECT_FORBIDDEN", [("HIKVISION_NVR_HOST", "192.168.2.6")]),
         ];
-        foreach (var (request, code, setting) in cases)
+        foreach (var (request, code, settings) in cases)
         {
-            var (exit, json, _) = Host(request, settings: setting);
+            var (exit, json, _) = Host(request, settings: settings);
             Assert.Equal((2, code), (exit, (string?)json["errorCode"]));
         }
     }
