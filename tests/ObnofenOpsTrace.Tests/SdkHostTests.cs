@@ -135,8 +135,11 @@ public class SdkHostTests
 
         var (_, none, _) = Host("{\"cmd\":\"channels\"}", MakeNvr("1 1 大门入口", "2 1 收货区"));
         Assert.Equal("CHANNEL_MAP_UNKNOWN", (string?)none["errorCode"]);
-        var (exit, preview, _) = Host("{\"cmd\":\"preview\"}", MakeNvr("1 1 大门入口", "2 1 收货区"));
-        Assert.Equal((2, "CHANNEL_MAP_UNKNOWN"), (exit, (string?)preview["errorCode"]));
+        foreach (var cmd in new[] { "preview", "run" })
+        {
+            var (exit, refused, _) = Host("{\"cmd\":\"" + cmd + "\"}", MakeNvr("1 1 大门入口", "2 1 收货区"));
+            Assert.Equal((2, "CHANNEL_MAP_UNKNOWN"), (exit, (string?)refused["errorCode"]));
+        }
     }
 
     [Fact]

@@ -359,6 +359,10 @@ internal sealed class NvrSession : IDisposable
         var displayChannel = request["displayChannel"]?.GetValue<string>() ?? Session.Env("HIKVISION_NVR_CHANNEL") ?? "D9";
 
         var resolution = ResolveSdkChannel(targetName, displayChannel);
+        if (resolution.SdkChannel <= 0)
+        {
+            throw new HostException("CHANNEL_MAP_UNKNOWN", $"Display channel {displayChannel} has no official SDK id from name '{targetName}'. Do not coerce D9 to 9.");
+        }
 
         var preview = PreviewJson(resolution.SdkChannel);
         var search = SearchJson(resolution.SdkChannel, request);
