@@ -78,6 +78,7 @@ public class SdkHostTests
         (string Request, string Code, (string, string)[] Settings)[] cases =
         [
             ("[1]", "JSON_INVALID", []),
+            ("{\"cmd\":\"run\"", "JSON_INVALID", []),
             ("{\"cmd\":\"device-info\"}", "ADMIN_FORBIDDEN", [("HIKVISION_NVR_USERNAME", "Admin")]),
             ("{\"cmd\":\"device-info\"}", "CREDENTIALS_MISSING", [("HIKVISION_NVR_PASSWORD", "")]),
             ("{\"cmd\":\"device-info\"}", "CAMERA_DIRECT_FORBIDDEN", [("HIKVISION_NVR_HOST", "192.168.2.6")]),

@@ -33,7 +33,15 @@ internal class Program
             var text = Console.In.ReadToEnd();
             if (!string.IsNullOrWhiteSpace(text))
             {
-                var parsed = System.Text.Json.Nodes.JsonNode.Parse(text) as System.Text.Json.Nodes.JsonObject;
+                System.Text.Json.Nodes.JsonObject? parsed;
+                try
+                {
+                    parsed = System.Text.Json.Nodes.JsonNode.Parse(text) as System.Text.Json.Nodes.JsonObject;
+                }
+                catch (System.Text.Json.JsonException)
+                {
+                    parsed = null;
+                }
                 if (parsed == null)
                     throw new HostException("JSON_INVALID", "stdin is not a JSON object.");
                 foreach (var kv in parsed)
