@@ -266,7 +266,7 @@ internal sealed class NvrSession : IDisposable
                 ["start"] = FormatTime(file.Start),
                 ["end"] = FormatTime(file.Stop),
                 ["size"] = file.Size,
-            }).Cast<JsonNode>().ToArray()),
+            }).ToArray()),
         };
     }
 
@@ -467,7 +467,7 @@ internal sealed class NvrSession : IDisposable
     private NET_DVR_IPPARACFG_V40 ReadIpPara()
     {
         const uint NET_DVR_GET_IPPARACFG_V40 = 1062;
-        var size = (uint)Marshal.SizeOf<NET_DVR_IPPARACFG_V40>(default);
+        var size = (uint)Marshal.SizeOf<NET_DVR_IPPARACFG_V40>();
         var buffer = Marshal.AllocHGlobal((int)size);
         try
         {
@@ -513,9 +513,8 @@ internal sealed class NvrSession : IDisposable
         var buffer = Marshal.AllocHGlobal(bufferSize);
         try
         {
-            var size = (uint)bufferSize;
             uint returned = 0;
-            if (!OfficialBindings.NET_DVR_GetDVRConfig(_userId, command, sdkChannel, buffer, size, ref returned))
+            if (!OfficialBindings.NET_DVR_GetDVRConfig(_userId, command, sdkChannel, buffer, (uint)bufferSize, ref returned))
             {
                 return null;
             }
@@ -658,8 +657,7 @@ internal sealed class NvrSession : IDisposable
         }
         else
         {
-            var utcNow = DateTime.UtcNow;
-            stop = TimeZoneInfo.ConvertTimeFromUtc(utcNow, nvrZone);
+            stop = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, nvrZone);
             start = stop.AddMinutes(-3);
         }
 

@@ -112,9 +112,9 @@ internal static class Session
             ["ok"] = layout.Missing.Count == 0 && layout.LibDir != null,
             ["libDir"] = layout.LibDir,
             ["hcnetSdk"] = layout.HcnetSdk,
-            ["missing"] = new System.Text.Json.Nodes.JsonArray(layout.Missing.Select(item => (System.Text.Json.Nodes.JsonNode?)System.Text.Json.Nodes.JsonValue.Create(item)).ToArray()),
+            ["missing"] = new System.Text.Json.Nodes.JsonArray(layout.Missing.Select(item => System.Text.Json.Nodes.JsonValue.Create(item)).ToArray()),
             ["searchedRoots"] = new System.Text.Json.Nodes.JsonArray(layout.SearchedRoots
-                .Select(item => (System.Text.Json.Nodes.JsonNode?)System.Text.Json.Nodes.JsonValue.Create(item)).ToArray()),
+                .Select(item => System.Text.Json.Nodes.JsonValue.Create(item)).ToArray()),
             ["initOk"] = false,
             ["verified"] = false
         };

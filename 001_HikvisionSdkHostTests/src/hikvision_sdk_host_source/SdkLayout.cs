@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using static HikvisionSdkHost.SdkLayout;
 
 namespace HikvisionSdkHost;
 
